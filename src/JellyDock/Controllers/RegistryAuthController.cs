@@ -1,0 +1,4 @@
+namespace JellyDock.Controllers
+{
+    public record PullRequest(string Image);
+}
