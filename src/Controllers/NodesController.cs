@@ -129,7 +129,7 @@ public class NodesController(NodeStore nodes, HyperVService hyperV, DockerClient
     {
         var node = nodes.Find(name);
         if (node is null) return UnknownNode(name);
-        return Ok(history.Get(node.Name, Math.Clamp(minutes, 1, 1440)));
+        return Ok(history.Get(node.Name, Math.Clamp(minutes, 1, 1440), 360));
     }
 
     [HttpGet("{name}/settings")]

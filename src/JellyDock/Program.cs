@@ -132,10 +132,10 @@ builder.Services.AddHostedService(sp => sp.GetRequiredService<SnapshotService>()
 var programData = builder.Configuration["JellyDock:VmPath"] ?? new JellyDockOptions().VmPath;
 var keyPath = Path.Combine(programData, "keys");
 SecureFiles.CreateRestricted(keyPath);
-builder.Services.AddDataProtection()
+var dataProtection = builder.Services.AddDataProtection()
     .SetApplicationName("JellyDock")
-    .PersistKeysToFileSystem(new DirectoryInfo(keyPath))
-    .ProtectKeysWithDpapi(protectToLocalMachine: true);
+    .PersistKeysToFileSystem(new DirectoryInfo(keyPath));
+if (OperatingSystem.IsWindows()) dataProtection.ProtectKeysWithDpapi(protectToLocalMachine: true);
 
 builder.Services.AddSingleton(Microsoft.Extensions.Options.Options.Create(new LicensingOptions()));
 builder.Services.AddHttpClient("license", c => c.Timeout = TimeSpan.FromSeconds(15));

@@ -376,3 +376,8 @@ public partial class BindMountService(NodeStore nodes, GuestDiskService guest, D
         }
     }
 }
+
+public record ComposeRewrite(string Text, List<string> Folders, List<string> Errors);
+
+/// <summary>A Windows folder shared to a node: the SMB share name and where the node mounts it.</summary>
+public record SharedFolder(string Path, string Share, string Node, string MountPoint, DateTime CreatedAt);

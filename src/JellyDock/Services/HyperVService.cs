@@ -16,5 +16,7 @@ namespace JellyDock.Services
         public string VmPath { get; set; } = @"C:\ProgramData\JellyDock";
         // Alpine "virt" ISO.
         public string IsoUrl { get; set; } = "https://dl-cdn.alpinelinux.org/alpine/v3.20/releases/x86_64/alpine-virt-3.20.3-x86_64.iso";
+        // Address of the update manifest (UpdateManifest JSON). Empty: no update source.
+        public string UpdateUrl { get; set; } = "";
     }
 }

@@ -29,3 +29,6 @@ public record LicenseView(
     IReadOnlyList<VCpuAlert>? VCpuAlerts = null);
 
 public record Usage(int Nodes, int Containers, int Users, int VCpus);
+
+/// <summary>A node whose virtual CPUs were raised past the plan outside JellyDock; it is stopped at StopAt.</summary>
+public record VCpuAlert(string Node, int Cpus, int Max, int Total, DateTime StopAt, bool Running);

@@ -82,7 +82,7 @@ public class SetupService
         {
             Directory.CreateDirectory(_opt.VmPath);
             File.WriteAllText(Path.Combine(_opt.VmPath, "network.json"),
-                JsonSerializer.Serialize(new { network = new { hostIp = _opt.HostIp } },
+                JsonSerializer.Serialize(new { JellyDock = new { HostIp = _opt.HostIp } },
                     new JsonSerializerOptions { WriteIndented = true }));
         }
         catch { }

@@ -828,5 +828,5 @@ public class PortForwardService : BackgroundService
     /// <summary>Public ports of the given type among the given port bindings.</summary>
     internal static HashSet<int> Tcp(IEnumerable<Port> ports, string type)
         => ports.Where(p => string.Equals(p.Type, type, StringComparison.OrdinalIgnoreCase))
-            .Select(p => p.PublicPort).ToHashSet();
+            .Select(p => (int)p.PublicPort).ToHashSet();
 }
