@@ -12,7 +12,7 @@ UPDATE=/tmp/jellydock-update
 answers() { python3 -c 'import sys, urllib.request; urllib.request.urlopen(sys.argv[1], timeout=2)' "$1" 2>/dev/null; }
 wait_for() { for _ in $(seq 60); do "$@" >/dev/null 2>&1 && return; sleep 1; done; echo "stubs/up.sh: no answer from: $*" >&2; return 1; }
 # Starts a daemon in the background, detached so it outlives this script, its output appended to the log $1.
-daemon() { local log=$1; shift; (cd / && setsid nohup "$@" >>"$log" 2>&1 </dev/null &); }
+daemon() { local log=$1; shift; (cd /; setsid nohup "$@" >>"$log" 2>&1 </dev/null &); }
 
 # ---- packages ----
 missing=()
@@ -36,16 +36,15 @@ ip -n jdnode link set eth0 up
 ip -n jdnode link set lo up
 ip -n jdnode route replace default via "$JellyDock__HostIp"
 
-# ---- the node's Docker: its own containerd (so "host" network means the node's namespace) and dockerd ----
+# ---- the node: stubs/node as PID 1 of its own PID and mount namespaces in jdnode: containerd, dockerd, runtime stubs/runc ----
+# To stop it: kill -KILL $(cat /run/jdnode.pid) (unshare ignores TERM; its child, the node's init, then gets TERM).
 if ! $D info >/dev/null 2>&1; then
   mkdir -p /var/lib/jdnode-docker /var/lib/jdnode-containerd /run/jdnode-containerd
-  if ! ctr --address /run/jdnode-containerd/containerd.sock version >/dev/null 2>&1; then
-    daemon /var/log/jdnode-containerd.log nsenter --net=/var/run/netns/jdnode containerd -c "$HERE/containerd.toml"
-    wait_for ctr --address /run/jdnode-containerd/containerd.sock version
-  fi
-  daemon /var/log/jdnode-docker.log nsenter --net=/var/run/netns/jdnode dockerd -H "$NODE" -H unix:///run/jdnode-docker.sock \
-    --tls=false --containerd /run/jdnode-containerd/containerd.sock --data-root /var/lib/jdnode-docker --exec-root /run/jdnode-exec \
-    --pidfile /run/jdnode-docker.pid --bip 172.31.77.1/24 --insecure-registry "$JellyDock__HostIp:5000"
+  (cd /; setsid nohup nsenter --net=/var/run/netns/jdnode unshare --pid --fork --kill-child=TERM --mount --mount-proc \
+    "$HERE/node" -H "$NODE" -H unix:///run/jdnode-docker.sock --tls=false --containerd /run/jdnode-containerd/containerd.sock \
+    --data-root /var/lib/jdnode-docker --exec-root /run/jdnode-exec --pidfile /run/jdnode-docker.pid --bip 172.31.77.1/24 \
+    --insecure-registry "$JellyDock__HostIp:5000" --add-runtime jdnode-runc="$HERE/runc" --default-runtime jdnode-runc \
+    >>/var/log/jdnode-docker.log 2>&1 </dev/null & echo $! >/run/jdnode.pid)
   wait_for $D info
 fi
 
@@ -105,3 +104,7 @@ fi
 
 # ---- Hyper-V stand-in state (the module seeds it on first use) ----
 [ -f "$JELLYDOCK_HYPERV_STATE" ] || pwsh -NoProfile -NonInteractive -Command 'Get-VM | Out-Null'
+
+# ---- a docker_engine pipe left by a service that was killed (no one answers on it) ----
+pipe=/tmp/CoreFxPipe_docker_engine
+[ ! -S "$pipe" ] || python3 -c 'import socket, sys; socket.socket(socket.AF_UNIX).connect(sys.argv[1])' "$pipe" 2>/dev/null || rm -f "$pipe"

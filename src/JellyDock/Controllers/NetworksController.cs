@@ -17,8 +17,8 @@ namespace JellyDock.Controllers
         string Project);
 
     public record NewNetwork(
-        string Name,
-        string Driver,
-        string Subnet,
+        string? Name,
+        string? Driver,
+        string? Subnet,
         bool Internal);
 }

@@ -187,11 +187,13 @@ public partial class DeployService(GuestDiskService guest, BindMountService bind
             if (!string.IsNullOrEmpty(o.Preface)) job.Line(o.Preface);
 
             job.Heading($"Project directory {dir} on {node.Name}");
-            var prepare = new StringBuilder($"mkdir -p '{dir}' && cd '{dir}' || exit 1\n");
+            var prepare = new StringBuilder();
+            if (o.RequireExistingCompose)
+                prepare.Append($"cd '{dir}' 2>/dev/null && {{ {string.Join(" || ", ComposeFiles.Select(f => $"[ -f {f} ]"))}; }} || ")
+                    .Append($"{{ echo 'No compose file in {dir}: deploy the stack first.'; exit 3; }}\n");
+            prepare.Append($"mkdir -p '{dir}' && cd '{dir}' || exit 1\n");
             if (clean)
                 prepare.Append("find . -mindepth 1 -maxdepth 1 -exec rm -rf {} + || exit 1\necho 'Emptied.'\n");
-            if (o.RequireExistingCompose)
-                prepare.Append($"ls {string.Join(' ', ComposeFiles)} >/dev/null 2>&1 || {{ echo 'No compose file in {dir}: deploy the stack first.'; exit 3; }}\n");
             prepare.Append("echo \"Ready: $(pwd)\"\n");
             await guest.RunAsync(node, "deploy", prepare.ToString(), "Preparing the project directory", ct,
                 false, null, false, null, job.Append);

@@ -65,7 +65,7 @@ public class GuestDiskService(DockerClientFactory factory, ILogger<GuestDiskServ
     /// <summary>
     /// The work of <see cref="RunInGuestAsync"/>. A deploy also hands over files: <paramref name="upload"/> bind-mounts
     /// a directory of the node into the helper and unpacks the tar there before the script runs; the output goes to
-    /// <paramref name="output"/> as it comes.
+    /// <paramref name="output"/> as it comes (and is then not repeated in the error).
     /// </summary>
     internal async Task<string> RunAsync(Node node, string name, string script, string title, CancellationToken ct,
         bool elevated, IList<string>? env, bool keepTask, (string Dir, string Tar)? upload, Action<string>? output)
@@ -132,8 +132,9 @@ public class GuestDiskService(DockerClientFactory factory, ILogger<GuestDiskServ
             var result = await client.Exec.InspectContainerExecAsync(exec.ID, ct);
             completed = true;
             if (result.ExitCode != 0)
-                throw new InvalidOperationException(
-                    $"{title} failed on node {node.Name} (exit code {result.ExitCode}): {Tail(text.ToString())}");
+                throw new InvalidOperationException(output is null
+                    ? $"{title} failed on node {node.Name} (exit code {result.ExitCode}): {Tail(text.ToString())}"
+                    : $"{title} failed on node {node.Name} (exit code {result.ExitCode})."); // the output went out already
             log.LogInformation("{Title} on node {Node}: done", title, node.Name);
             return text.ToString().Trim();
         }

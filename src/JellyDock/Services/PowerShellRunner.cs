@@ -7,8 +7,10 @@ namespace JellyDock.Services;
 public static class PowerShellRunner
 {
     // The script goes in over standard input as UTF-8, so its length and characters are not limited by the command line.
+    // An error the script does not silence itself (-ErrorAction SilentlyContinue, try/catch) fails it.
     private const string Bootstrap =
-        "try { [Console]::OutputEncoding = [Text.UTF8Encoding]::new($false) } catch { }\n" +
+        "try { [Console]::OutputEncoding = [Text.UTF8Encoding]::new($false); $PSStyle.OutputRendering = 'PlainText' } catch { }\n" +
+        "$ErrorActionPreference = 'Stop'\n" +
         "& ([scriptblock]::Create([IO.StreamReader]::new([Console]::OpenStandardInput(), [Text.Encoding]::UTF8).ReadToEnd()))";
 
     /// <summary>Returns the trimmed standard output; throws with the error text when the script fails or times out.</summary>

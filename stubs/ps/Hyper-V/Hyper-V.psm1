@@ -7,8 +7,8 @@ function New-State {
     $dir = if ($env:JellyDock__VmPath) { $env:JellyDock__VmPath } else { '/tmp/jellydock-data' }
     $vhd = Join-Path $dir "$vm.vhdx"
     if (-not (Test-Path -LiteralPath $vhd)) { New-Item -ItemType File -Force -Path $vhd | Out-Null }
-    @{
-        vms = @(@{ Name = $vm; Id = [string](New-Guid); State = 'Running'; Generation = 2; ProcessorCount = 2; MemoryStartup = 2048MB
+    [ordered]@{
+        vms = @([ordered]@{ Name = $vm; Id = [string](New-Guid); State = 'Running'; Generation = 2; ProcessorCount = 2; MemoryStartup = 2048MB
                 CPUUsage = 2; AutomaticStartAction = 'Start'; AutomaticStartDelay = 20; ParentSnapshotId = $null; SwitchName = 'JellyDockSwitch'
                 Disks = @($vhd); DvdDrives = @(@{ Path = $null }); SecureBoot = 'Off'; FirstBootDevice = $vhd
                 ComPorts = @{ '1' = "\\.\pipe\jellydock-$vm" }; IntegrationServices = @('Key-Value Pair Exchange') })
@@ -46,15 +46,21 @@ function Find-VM($s, $name) {
     $v
 }
 
-# Loads the state, hands the VM record (and the state) to $change, saves.
-function Update-VMRecord($name, [scriptblock]$change) {
-    $s = Read-State; & $change (Find-VM $s $name) $s; Save-State $s
+# Update-VMRecord NAME { param($v, $s) ... }: loads the state, hands the VM's record and the state to the block, then
+# saves. No variables the block could see, so it sees those of the cmdlet that calls it.
+function Update-VMRecord {
+    $private:state = Read-State; & $args[1] (Find-VM $state $args[0]) $state; Save-State $state
 }
 
 function ConvertTo-VMObject($v) {
+    $i = 0; $j = 0
     [pscustomobject]@{ Name = $v.Name; VMName = $v.Name; Id = $v.Id; State = $v.State; Generation = $v.Generation
         ProcessorCount = $v.ProcessorCount; MemoryStartup = $v.MemoryStartup; CPUUsage = if ($v.State -eq 'Running') { $v.CPUUsage } else { 0 }
-        AutomaticStartAction = $v.AutomaticStartAction; AutomaticStartDelay = $v.AutomaticStartDelay; ParentSnapshotId = $v.ParentSnapshotId }
+        AutomaticStartAction = $v.AutomaticStartAction; AutomaticStartDelay = $v.AutomaticStartDelay; ParentSnapshotId = $v.ParentSnapshotId
+        HardDrives = @($v.Disks | ForEach-Object { [pscustomobject]@{ VMName = $v.Name; Path = $_; ControllerType = 'SCSI'; ControllerNumber = 0; ControllerLocation = $i++ } })
+        DVDDrives = @($v.DvdDrives | ForEach-Object { [pscustomobject]@{ VMName = $v.Name; Path = $_.Path; DvdMediaType = if ($_.Path) { 'ISO' } else { 'None' }
+            ControllerType = 'SCSI'; ControllerNumber = 0; ControllerLocation = $j++ } })
+        NetworkAdapters = @([pscustomobject]@{ VMName = $v.Name; Name = 'Network Adapter'; SwitchName = $v.SwitchName; Status = if ($v.State -eq 'Running') { 'Ok' } else { '' } }) }
 }
 
 function ConvertTo-SnapshotObject($p) {
@@ -79,7 +85,7 @@ function New-VM {
         New-Item -ItemType File -Path $NewVHDPath | Out-Null
         $s.vhds += @{ Path = $NewVHDPath; Size = $NewVHDSizeBytes; FileSize = 4MB; ParentPath = $null }
     }
-    $v = @{ Name = $Name; Id = [string](New-Guid); State = 'Off'; Generation = $Generation; ProcessorCount = 1; MemoryStartup = $MemoryStartupBytes
+    $v = [ordered]@{ Name = $Name; Id = [string](New-Guid); State = 'Off'; Generation = $Generation; ProcessorCount = 1; MemoryStartup = $MemoryStartupBytes
         CPUUsage = 0; AutomaticStartAction = 'StartIfRunning'; AutomaticStartDelay = 0; ParentSnapshotId = $null; SwitchName = $SwitchName
         Disks = @($NewVHDPath | Where-Object { $_ }); DvdDrives = @(); SecureBoot = 'On'; FirstBootDevice = $null; ComPorts = @{}; IntegrationServices = @() }
     $s.vms += $v
@@ -114,8 +120,7 @@ function Set-VM {
 
 function Get-VMProcessor {
     [CmdletBinding()] param([Parameter(Mandatory, Position = 0)][string]$VMName)
-    $v = Find-VM (Read-State) $VMName
-    [pscustomobject]@{ VMName = $v.Name; Count = $v.ProcessorCount }
+    Get-VM -Name $VMName | ForEach-Object { [pscustomobject]@{ VMName = $_.Name; Count = $_.ProcessorCount } }
 }
 
 function Set-VMProcessor {
@@ -125,8 +130,7 @@ function Set-VMProcessor {
 
 function Get-VMMemory {
     [CmdletBinding()] param([Parameter(Mandatory, Position = 0)][string]$VMName)
-    $v = Find-VM (Read-State) $VMName
-    [pscustomobject]@{ VMName = $v.Name; Startup = $v.MemoryStartup; DynamicMemoryEnabled = $false }
+    Get-VM -Name $VMName | ForEach-Object { [pscustomobject]@{ VMName = $_.Name; Startup = $_.MemoryStartup; DynamicMemoryEnabled = $false } }
 }
 
 function Set-VMMemory {
@@ -155,26 +159,19 @@ function Enable-VMIntegrationService {
 
 function Get-VMNetworkAdapter {
     [CmdletBinding()] param([Parameter(Mandatory, Position = 0)][string]$VMName)
-    $v = Find-VM (Read-State) $VMName
-    [pscustomobject]@{ VMName = $v.Name; Name = 'Network Adapter'; SwitchName = $v.SwitchName; Status = if ($v.State -eq 'Running') { 'Ok' } else { '' } }
+    (Get-VM -Name $VMName).NetworkAdapters
 }
 
 # ---- Hyper-V: drives, disks, snapshots ----
 
 function Get-VMHardDiskDrive {
     [CmdletBinding()] param([Parameter(Mandatory, Position = 0)][string]$VMName)
-    $v = Find-VM (Read-State) $VMName
-    $i = 0
-    foreach ($p in $v.Disks) { [pscustomobject]@{ VMName = $v.Name; Path = $p; ControllerType = 'SCSI'; ControllerNumber = 0; ControllerLocation = $i++ } }
+    (Get-VM -Name $VMName).HardDrives
 }
 
 function Get-VMDvdDrive {
     [CmdletBinding()] param([Parameter(Mandatory, Position = 0)][string]$VMName)
-    $v = Find-VM (Read-State) $VMName
-    $i = 0
-    foreach ($d in $v.DvdDrives) {
-        [pscustomobject]@{ VMName = $v.Name; Path = $d.Path; DvdMediaType = if ($d.Path) { 'ISO' } else { 'None' }; ControllerNumber = 0; ControllerLocation = $i++ }
-    }
+    (Get-VM -Name $VMName).DVDDrives
 }
 
 function Add-VMDvdDrive {
@@ -206,8 +203,7 @@ function Resize-VHD {
 
 function Get-VMSnapshot {
     [CmdletBinding()] param([Parameter(Mandatory, Position = 0)][string]$VMName)
-    $null = Find-VM ($s = Read-State) $VMName
-    $s.snapshots | Where-Object { $_.VMName -eq $VMName } | ForEach-Object { ConvertTo-SnapshotObject $_ }
+    if (Get-VM -Name $VMName) { (Read-State).snapshots | Where-Object { $_.VMName -eq $VMName } | ForEach-Object { ConvertTo-SnapshotObject $_ } }
 }
 
 # The new snapshot becomes the one the VM now runs on.
@@ -216,7 +212,6 @@ function Checkpoint-VM {
     Update-VMRecord $Name {
         param($v, $s)
         $id = [string](New-Guid)
-        if (-not $SnapshotName) { $SnapshotName = "$Name - ($(Get-Date -Format 'M/d/yyyy - h:mm:ss tt'))" }
         $s.snapshots += @{ VMName = $Name; Id = $id; Name = $SnapshotName; CreationTime = (Get-Date).ToUniversalTime().ToString('o')
             SnapshotType = 'Standard'; ParentSnapshotId = $v.ParentSnapshotId }
         $v.ParentSnapshotId = $id
@@ -247,9 +242,9 @@ function Remove-VMSnapshot {
 # ---- Hyper-V: switches ----
 
 function Get-VMSwitch {
-    [CmdletBinding()] param([Parameter(Position = 0)][string]$Name)
-    $found = @((Read-State).switches | Where-Object { -not $Name -or $_.Name -like $Name })
-    if ($Name -and -not $found) { Write-Error "Hyper-V was unable to find a virtual switch with name `"$Name`"."; return }
+    [CmdletBinding()] param([Parameter(Mandatory, Position = 0)][string]$Name)
+    $found = @((Read-State).switches | Where-Object { $_.Name -like $Name })
+    if (-not $found) { Write-Error "Hyper-V was unable to find a virtual switch with name `"$Name`"."; return }
     $found | ForEach-Object { [pscustomobject]$_ }
 }
 
@@ -268,9 +263,8 @@ function New-VMSwitch {
 # ---- host networking ----
 
 function Get-NetAdapter {
-    [CmdletBinding()] param([Parameter(Position = 0)][string]$Name)
-    (Read-State).adapters | Where-Object { -not $Name -or $_.Name -like $Name } |
-        ForEach-Object { [pscustomobject]@{ Name = $_.Name; ifIndex = $_.ifIndex; InterfaceIndex = $_.ifIndex; Status = 'Up' } }
+    [CmdletBinding()] param()
+    (Read-State).adapters | ForEach-Object { [pscustomobject]@{ Name = $_.Name; ifIndex = $_.ifIndex; InterfaceIndex = $_.ifIndex; Status = 'Up' } }
 }
 
 function Get-NetIPAddress {
@@ -298,8 +292,8 @@ function Set-NetConnectionProfile {
 }
 
 function Get-NetNat {
-    [CmdletBinding()] param([Parameter(Position = 0)][string]$Name)
-    (Read-State).nats | Where-Object { -not $Name -or $_.Name -like $Name } | ForEach-Object { [pscustomobject]$_ }
+    [CmdletBinding()] param()
+    (Read-State).nats | ForEach-Object { [pscustomobject]$_ }
 }
 
 function New-NetNat {
@@ -311,8 +305,8 @@ function New-NetNat {
 }
 
 function Get-NetNatStaticMapping {
-    [CmdletBinding()] param([string]$NatName)
-    (Read-State).natMappings | Where-Object { -not $NatName -or $_.NatName -eq $NatName } | ForEach-Object { [pscustomobject]$_ }
+    [CmdletBinding()] param()
+    (Read-State).natMappings | ForEach-Object { [pscustomobject]$_ }
 }
 
 function Add-NetNatStaticMapping {
@@ -338,9 +332,9 @@ function Remove-NetNatStaticMapping {
 # ---- firewall ----
 
 function Get-NetFirewallRule {
-    [CmdletBinding()] param([string]$DisplayName)
-    $found = @((Read-State).firewallRules | Where-Object { -not $DisplayName -or $_.DisplayName -like $DisplayName })
-    if ($DisplayName -and -not $found) { Write-Error "No MSFT_NetFirewallRule objects found with property 'DisplayName' equal to '$DisplayName'."; return }
+    [CmdletBinding()] param([Parameter(Mandatory)][string]$DisplayName)
+    $found = @((Read-State).firewallRules | Where-Object { $_.DisplayName -like $DisplayName })
+    if (-not $found) { Write-Error "No MSFT_NetFirewallRule objects found with property 'DisplayName' equal to '$DisplayName'."; return }
     $found | ForEach-Object { [pscustomobject]$_ }
 }
 
@@ -361,7 +355,7 @@ function New-NetFirewallRule {
 }
 
 function Remove-NetFirewallRule {
-    [CmdletBinding()] param([string]$DisplayName)
+    [CmdletBinding()] param([Parameter(Mandatory)][string]$DisplayName)
     $s = Read-State
     $keep = @($s.firewallRules | Where-Object { $_.DisplayName -notlike $DisplayName })
     if ($keep.Count -eq @($s.firewallRules).Count) { Write-Error "No MSFT_NetFirewallRule objects found with property 'DisplayName' equal to '$DisplayName'."; return }
@@ -372,8 +366,8 @@ function Remove-NetFirewallRule {
 # ---- server features, services ----
 
 function Get-WindowsFeature {
-    [CmdletBinding()] param([Parameter(Position = 0)][string]$Name)
-    (Read-State).features | Where-Object { -not $Name -or $_.Name -like $Name } | ForEach-Object { [pscustomobject]$_ }
+    [CmdletBinding()] param([Parameter(Mandatory, Position = 0)][string]$Name)
+    (Read-State).features | Where-Object { $_.Name -like $Name } | ForEach-Object { [pscustomobject]$_ }
 }
 
 # Only the "Property='value'" filter form the scripts use.
