@@ -16,6 +16,13 @@ public class NodesTests(ServiceFixture service)
 
     private Task<HttpResponseMessage> PutSettingsAsync(object body) => service.Admin.PutAsJsonAsync(Url + "/settings", body);
 
+    private async Task<NodeSettings> AppliedAsync(object body)
+    {
+        var r = await PutSettingsAsync(body);
+        Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+        return (await r.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("settings").Deserialize<NodeSettings>(JsonSerializerOptions.Web)!;
+    }
+
     // The seeded stand-in VM: 2 CPUs, 2048 MB, a 20 GB disk of which 1.5 GB is used, starts with the host.
     [Fact]
     public async Task ListStopStartAndSettings()
@@ -31,12 +38,7 @@ public class NodesTests(ServiceFixture service)
 
             Assert.Equal(HttpStatusCode.Conflict, (await PutSettingsAsync(new { memoryMb = 4096 })).StatusCode);
             Assert.Equal(HttpStatusCode.PaymentRequired, (await PutSettingsAsync(new { cpuCount = 3 })).StatusCode);
-            foreach (var auto in new[] { false, true })
-            {
-                var r = await PutSettingsAsync(new { autoStart = auto });
-                Assert.Equal(HttpStatusCode.OK, r.StatusCode);
-                Assert.Equal(auto, (await r.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("settings").GetProperty("autoStart").GetBoolean());
-            }
+            Assert.False((await AppliedAsync(new { autoStart = false })).AutoStart);
 
             Assert.Equal(HttpStatusCode.OK, (await service.Admin.PostAsync(Url + "/stop", null)).StatusCode);
             node = await ListedAsync(service.Node.Name);
@@ -44,12 +46,7 @@ public class NodesTests(ServiceFixture service)
             Assert.False(node.GetProperty("isRunning").GetBoolean());
             // The disk is grown only while the VM runs; CPU and RAM only while it is off.
             Assert.Equal(HttpStatusCode.Conflict, (await PutSettingsAsync(new { diskGb = 30 })).StatusCode);
-            foreach (var mb in new[] { 4096, 2048 })
-            {
-                var r = await PutSettingsAsync(new { memoryMb = mb });
-                Assert.Equal(HttpStatusCode.OK, r.StatusCode);
-                Assert.Equal(mb, (await r.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("settings").GetProperty("memoryMb").GetInt32());
-            }
+            Assert.Equal(new NodeSettings(2, 4096, 20, 1.5, "Off", true), await AppliedAsync(new { memoryMb = 4096, autoStart = true }));
 
             Assert.Equal(HttpStatusCode.Accepted, (await service.Admin.PostAsync(Url + "/start", null)).StatusCode);
             Assert.Equal("Running", (await ListedAsync(service.Node.Name)).GetProperty("state").GetString());
@@ -66,8 +63,9 @@ public class NodesTests(ServiceFixture service)
     public async Task DeleteRemovesTheVmAndTheNode()
     {
         const string name = "tnodes-vm";
+        var q = PowerShellRunner.Q(name);
         var nodes = service.Services.GetRequiredService<NodeStore>();
-        await PowerShellRunner.RunAsync($"New-VM -Name {name} -NewVHDPath {PowerShellRunner.Q(Path.Combine(service.DataDir, name + ".vhdx"))} -NewVHDSizeBytes 10GB");
+        await PowerShellRunner.RunAsync($"New-VM -Name {q} -NewVHDPath {PowerShellRunner.Q(Path.Combine(service.DataDir, name + ".vhdx"))} -NewVHDSizeBytes 10GB");
         nodes.Upsert(new Node(name, service.Node.Ip));
         try
         {
@@ -82,7 +80,7 @@ public class NodesTests(ServiceFixture service)
         finally
         {
             nodes.Remove(name);
-            await PowerShellRunner.RunAsync($"if (Get-VM | Where-Object Name -eq {name}) {{ Remove-VM -Name {name} -Force }}");
+            await PowerShellRunner.RunAsync($"if (Get-VM | Where-Object Name -eq {q}) {{ Remove-VM -Name {q} -Force }}");
         }
     }
 
