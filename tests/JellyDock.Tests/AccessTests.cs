@@ -80,7 +80,7 @@ public class AccessTests(ServiceFixture service)
         noHeader.DefaultRequestHeaders.Remove("X-JellyDock");
         Assert.Equal(HttpStatusCode.Forbidden, (await noHeader.PostAsync(Stop(node), null)).StatusCode);
 
-        using var docker = service.Services.GetRequiredService<DockerClientFactory>().Create(service.Node);
+        using var docker = service.Docker();
         string[] names = ["tauth-granted", "tauth-other"];
         async Task Clean()
         {

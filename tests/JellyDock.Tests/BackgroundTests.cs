@@ -54,7 +54,7 @@ public class BackgroundTests(ServiceFixture service)
     [Fact]
     public async Task DockerPipeRelaysToTheDefaultNode()
     {
-        using var node = service.Services.GetRequiredService<DockerClientFactory>().Create(service.Node);
+        using var node = service.Docker();
         var name = "tsys-pipe-" + Guid.NewGuid().ToString("N")[..8];
         var id = (await node.Containers.CreateContainerAsync(new CreateContainerParameters { Name = name, Image = "busybox:latest" })).ID;
         try

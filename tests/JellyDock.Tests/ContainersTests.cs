@@ -15,7 +15,6 @@ public class ContainersTests(ServiceFixture service)
 {
     private string Url => "/api/nodes/" + service.Node.Name + "/containers";
 
-    private DockerClient Docker() => service.Services.GetRequiredService<DockerClientFactory>().Create(service.Node);
 
     // Stops at once on SIGTERM, so stop and restart do not wait out the 10 s grace.
     private static CreateContainerParameters Busybox(string name) => new()
@@ -46,7 +45,7 @@ public class ContainersTests(ServiceFixture service)
     [Fact]
     public async Task ListLogsStopStartRestartRemove()
     {
-        using var docker = Docker();
+        using var docker = service.Docker();
         var app = Busybox("tnodes-app");
         app.Labels["com.docker.compose.project"] = "tnodes-proj";
         app.Labels["com.docker.compose.service"] = "web";
@@ -101,7 +100,7 @@ public class ContainersTests(ServiceFixture service)
     [Fact]
     public async Task OverviewShowsNodesAndPublishedPorts()
     {
-        using var docker = Docker();
+        using var docker = service.Docker();
         var web = Busybox("tnodes-ov");
         web.ExposedPorts = new Dictionary<string, EmptyStruct> { ["80/tcp"] = default };
         web.HostConfig.PortBindings = new Dictionary<string, IList<PortBinding>> { ["80/tcp"] = [new PortBinding { HostPort = "47311" }] };

@@ -16,7 +16,6 @@ public class DeployTests(ServiceFixture service)
     private const string Projects = "/opt/jellydock/projects/";
     private string Url => "/api/nodes/" + service.Node.Name;
 
-    private DockerClient Docker() => service.Services.GetRequiredService<DockerClientFactory>().Create(service.Node);
 
     private static MultipartFormDataContent Form(string? project, params (string Path, string Text)[] files)
     {
@@ -50,7 +49,7 @@ public class DeployTests(ServiceFixture service)
 
     private async Task CleanAsync(params string[] projects)
     {
-        using var docker = Docker();
+        using var docker = service.Docker();
         foreach (var p in projects)
         {
             var label = new Dictionary<string, IDictionary<string, bool>> { ["label"] = new Dictionary<string, bool> { [$"com.docker.compose.project={p}"] = true } };
@@ -82,7 +81,7 @@ public class DeployTests(ServiceFixture service)
             Assert.Null(job.Error);
             Assert.Contains("=== Copying the files\n2 files in " + Projects + p, job.Log);
             Assert.EndsWith("=== Done\n", job.Log);
-            using var docker = Docker();
+            using var docker = service.Docker();
             var web = Assert.Single(await docker.Containers.ListContainersAsync(new ContainersListParameters { Filters = new Dictionary<string, IDictionary<string, bool>> { ["label"] = new Dictionary<string, bool> { [$"com.docker.compose.project={p}"] = true } } }));
             Assert.Equal(Projects + p, web.Labels["com.docker.compose.project.working_dir"]);
             using var http = new HttpClient();
@@ -107,7 +106,7 @@ public class DeployTests(ServiceFixture service)
         finally
         {
             await CleanAsync(p);
-            using var docker = Docker();
+            using var docker = service.Docker();
             try { await docker.Images.DeleteImageAsync("10.77.0.1:5000/busybox:latest", new ImageDeleteParameters()); }
             catch (DockerImageNotFoundException) { }
         }
@@ -128,7 +127,7 @@ public class DeployTests(ServiceFixture service)
     [Fact]
     public async Task UpdateRefusesAStackDeployedElsewhere()
     {
-        using var docker = Docker();
+        using var docker = service.Docker();
         var c = await docker.Containers.CreateContainerAsync(new CreateContainerParameters
         {
             Name = "tdeploy-foreign", Image = "busybox:latest",
@@ -261,7 +260,7 @@ public class DeployTests(ServiceFixture service)
     {
         const string p = "tdeploy-insp";
         var deploy = service.Services.GetRequiredService<DeployService>();
-        using var docker = Docker();
+        using var docker = service.Docker();
         var ids = new List<string>();
         try
         {

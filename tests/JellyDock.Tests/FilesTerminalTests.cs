@@ -22,7 +22,7 @@ public class FilesTerminalTests(ServiceFixture service)
     /// <summary>A running busybox of our own, removed when the test is done.</summary>
     private async Task Running(Func<string, Task> test)
     {
-        using var docker = service.Services.GetRequiredService<DockerClientFactory>().Create(service.Node);
+        using var docker = service.Docker();
         var c = await docker.Containers.CreateContainerAsync(new CreateContainerParameters
         {
             Image = "busybox:latest", Name = $"tres-{Guid.NewGuid():N}"[..13], Cmd = ["sleep", "300"]

@@ -18,7 +18,7 @@ public class ForwardsTests(ServiceFixture service)
     public async Task PublishedPortIsRelayedReportedAsConflictAndDropped()
     {
         var nodes = service.Services.GetRequiredService<NodeStore>();
-        using var docker = Docker();
+        using var docker = service.Docker();
         await RunAsync(docker, "tfwd-web", "18080:80");
         try
         {
@@ -42,7 +42,7 @@ public class ForwardsTests(ServiceFixture service)
     [Fact]
     public async Task LoopbackPortIsServedOnTheHostLoopbackOnly()
     {
-        using var docker = Docker();
+        using var docker = service.Docker();
         await RunAsync(docker, "tfwd-local", "127.0.0.1:18081:80");
         try
         {
@@ -65,7 +65,7 @@ public class ForwardsTests(ServiceFixture service)
     {
         // Somebody else's mapping, which must survive.
         await NatMappings.AddAsync("JellyDockSwitch", "10.77.0.9", 18089);
-        using var docker = Docker();
+        using var docker = service.Docker();
         await RunAsync(docker, "tfwd-nat", "18082:53/udp", "18083:80");
         try
         {
@@ -108,7 +108,6 @@ public class ForwardsTests(ServiceFixture service)
         Assert.False(NatMappings.IsAnyAddressTcp(new("n", "TCP", "0.0.0.0", 8080, "10.77.0.2", 80)));
     }
 
-    private DockerClient Docker() => service.Services.GetRequiredService<DockerClientFactory>().Create(service.Node);
 
     // busybox httpd on port 80 with the given publishes, written as for docker run -p: [ip:]hostPort:containerPort[/udp].
     private static async Task RunAsync(DockerClient docker, string name, params string[] publishes)

@@ -12,7 +12,6 @@ namespace JellyDock.Tests;
 public class ResourcesTests(ServiceFixture service)
 {
     private string Api => $"/api/nodes/{service.Node.Name}";
-    private DockerClient Docker() => service.Services.GetRequiredService<DockerClientFactory>().Create(service.Node);
 
     private async Task<JsonElement[]> List(string what) =>
         (await service.Admin.GetFromJsonAsync<JsonElement[]>($"{Api}/{what}"))!;
@@ -37,7 +36,7 @@ public class ResourcesTests(ServiceFixture service)
         Assert.Contains(images, i => i.GetProperty("tags").EnumerateArray().Any(t => t.GetString() == "busybox:latest"));
 
         // A dangling image of our own: an untagged commit of a container.
-        using var docker = Docker();
+        using var docker = service.Docker();
         var c = await docker.Containers.CreateContainerAsync(new CreateContainerParameters { Image = "busybox:latest", Name = "tres-commit" });
         string dangling;
         try { dangling = (await docker.Images.CommitContainerChangesAsync(new CommitContainerChangesParameters { ContainerID = c.ID, Changes = ["LABEL tres=1"] })).ID; }
@@ -55,7 +54,7 @@ public class ResourcesTests(ServiceFixture service)
     [Fact]
     public async Task VolumesListRemoveAndPrune()
     {
-        using var docker = Docker();
+        using var docker = service.Docker();
         await docker.Volumes.CreateAsync(new VolumesCreateParameters { Name = "tres-used" });
         await docker.Volumes.CreateAsync(new VolumesCreateParameters { Name = "tres-free" });
         var c = await docker.Containers.CreateContainerAsync(new CreateContainerParameters

@@ -24,6 +24,9 @@ public sealed class ServiceFixture : IAsyncLifetime
     public IServiceProvider Services => Factory.Services;
     public Node Node => Services.GetRequiredService<NodeStore>().All()[0];
 
+    /// <summary>A Docker client for the default node, made as the program makes it.</summary>
+    public Docker.DotNet.DockerClient Docker() => Services.GetRequiredService<DockerClientFactory>().Create(Node);
+
     public async Task InitializeAsync()
     {
         Environment.SetEnvironmentVariable("JellyDock__VmPath", DataDir);

@@ -14,7 +14,7 @@ public class SystemTests(ServiceFixture service)
     [Fact]
     public async Task DiagnosticsZipHasSummaryNodeReportsAndLogs()
     {
-        using var docker = service.Services.GetRequiredService<DockerClientFactory>().Create(service.Node);
+        using var docker = service.Docker();
         var name = "tsys-exited-" + Guid.NewGuid().ToString("N")[..8];
         var id = (await docker.Containers.CreateContainerAsync(new CreateContainerParameters
         {

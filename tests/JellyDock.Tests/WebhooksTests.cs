@@ -32,7 +32,7 @@ public class WebhooksTests(ServiceFixture service)
         string? crash = null, clean = null;
         try
         {
-            using var docker = service.Services.GetRequiredService<DockerClientFactory>().Create(service.Node);
+            using var docker = service.Docker();
             // Long enough for the monitor to see them running first.
             crash = await RunAsync(docker, "tfwd-hook-crash", "echo tfwd-boom; sleep 12; exit 3");
             clean = await RunAsync(docker, "tfwd-hook-clean", "sleep 12");
@@ -61,7 +61,7 @@ public class WebhooksTests(ServiceFixture service)
         }
         finally
         {
-            using var docker = service.Services.GetRequiredService<DockerClientFactory>().Create(service.Node);
+            using var docker = service.Docker();
             foreach (var id in new[] { crash, clean }.OfType<string>())
                 await docker.Containers.RemoveContainerAsync(id, new ContainerRemoveParameters { Force = true });
             Assert.IsType<NoContentResult>(hooks.Delete(hook.Id));
