@@ -85,11 +85,11 @@ public class ResourcesTests(ServiceFixture service)
 
         foreach (var name in new[] { "tres-net", "tres-idle" })
         {
-            var made = await service.Admin.PostAsJsonAsync($"{Api}/networks", new { name, subnet = name == "tres-net" ? "172.30.77.0/24" : null });
+            var made = await service.Admin.PostAsJsonAsync($"{Api}/networks", new { name, subnet = name == "tres-net" ? "10.123.77.0/24" : null });
             Assert.Equal(HttpStatusCode.OK, made.StatusCode);
         }
         var net = (await List("networks")).Single(n => n.GetProperty("name").GetString() == "tres-net");
-        Assert.Equal("172.30.77.0/24", net.GetProperty("subnet").GetString());
+        Assert.Equal("10.123.77.0/24", net.GetProperty("subnet").GetString());
         Assert.False(net.GetProperty("builtIn").GetBoolean());
 
         Assert.Equal(HttpStatusCode.NoContent, (await service.Admin.DeleteAsync($"{Api}/networks/tres-net")).StatusCode);
