@@ -40,6 +40,7 @@ ip -n jdnode route replace default via "$JellyDock__HostIp"
 # To stop it: kill -KILL $(cat /run/jdnode.pid) (unshare ignores TERM; its child, the node's init, then gets TERM).
 if ! $D info >/dev/null 2>&1; then
   mkdir -p /var/lib/jdnode-docker /var/lib/jdnode-containerd /run/jdnode-containerd
+  rm -f /run/jdnode-docker.pid  # left by a node that was killed
   (cd /; setsid nohup nsenter --net=/var/run/netns/jdnode unshare --pid --fork --kill-child=TERM --mount --mount-proc \
     "$HERE/node" -H "$NODE" -H unix:///run/jdnode-docker.sock --tls=false --containerd /run/jdnode-containerd/containerd.sock \
     --data-root /var/lib/jdnode-docker --exec-root /run/jdnode-exec --pidfile /run/jdnode-docker.pid --bip 172.31.77.1/24 \
