@@ -6,7 +6,7 @@ trap 'echo "stubs/up.sh: failed at line $LINENO" >&2' ERR
 . "$(dirname "${BASH_SOURCE[0]}")/env.sh"
 HERE=$JD_STUBS
 NODE=tcp://$JellyDock__GuestIp:2375
-D="docker -H $NODE"
+D="docker -H unix:///run/jdnode/jdnode-docker.sock"  # the node's own socket, open whether or not it is secured
 UPDATE=/tmp/jellydock-update
 
 answers() { python3 -c 'import sys, urllib.request; urllib.request.urlopen(sys.argv[1], timeout=2)' "$1" 2>/dev/null; }
@@ -37,17 +37,20 @@ ip -n jdnode link set lo up
 ip -n jdnode route replace default via "$JellyDock__HostIp"
 
 # ---- the node: stubs/node as PID 1 of its own PID and mount namespaces in jdnode: containerd, dockerd, runtime stubs/runc ----
-# To stop it: kill -KILL $(cat /run/jdnode.pid) (unshare ignores TERM; its child, the node's init, then gets TERM).
-if ! $D info >/dev/null 2>&1; then
-  mkdir -p /var/lib/jdnode-docker /var/lib/jdnode-containerd /run/jdnode-containerd
-  rm -f /run/jdnode-docker.pid  # left by a node that was killed
+# Its /run is /run/jdnode here, emptied when it starts. To stop it: kill -KILL $(cat /run/jdnode.pid) (unshare ignores
+# TERM; its child, the node's init, then gets TERM).
+state=$(ps -o stat= -p "$(cat /run/jdnode.pid 2>/dev/null)" 2>/dev/null) || state=Z
+if [ "${state#Z}" != "$state" ]; then  # no node process, or only what is left of a killed one
+  mkdir -p /var/lib/jdnode-docker /var/lib/jdnode-containerd
+  rm -rf /run/jdnode
+  mkdir /run/jdnode
   (cd /; setsid nohup nsenter --net=/var/run/netns/jdnode unshare --pid --fork --kill-child=TERM --mount --mount-proc \
-    "$HERE/node" -H "$NODE" -H unix:///run/jdnode-docker.sock --tls=false --containerd /run/jdnode-containerd/containerd.sock \
+    "$HERE/node" "-H $NODE --tls=false" -H unix:///run/jdnode-docker.sock --containerd /run/jdnode-containerd/containerd.sock \
     --data-root /var/lib/jdnode-docker --exec-root /run/jdnode-exec --pidfile /run/jdnode-docker.pid --bip 172.31.77.1/24 \
     --insecure-registry "$JellyDock__HostIp:5000" --add-runtime jdnode-runc="$HERE/runc" --default-runtime jdnode-runc \
     >>/var/log/jdnode-docker.log 2>&1 </dev/null & echo $! >/run/jdnode.pid)
-  wait_for $D info
 fi
+wait_for $D info
 
 # ---- registry on the host side ----
 if ! answers "http://$JellyDock__HostIp:5000/v2/"; then

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Security;
@@ -12,46 +13,81 @@ namespace JellyDock.Tests;
 [Collection("service")]
 public class SecurityTests(ServiceFixture service)
 {
-    // The node's "OS" here is this machine's: what the steps put in /etc/docker/tls lands in its /etc.
-    private const string NodeTls = "/etc/docker/tls";
-
     [Fact]
-    public async Task SecureRunsItsStepsUntilAlpinesToolsAreNeeded()
+    public async Task SecureKeepsOrClosesThePlainPortAndRenews()
     {
         var node = service.Node;
         var url = $"/api/nodes/{node.Name}/security";
         var status = await service.Admin.GetFromJsonAsync<JsonElement>(url);
         Assert.False(status.GetProperty("secured").GetBoolean());
         Assert.Equal(JsonValueKind.Null, status.GetProperty("serverNotAfter").ValueKind);
-
-        var wasThere = Directory.Exists(NodeTls);
+        using var plain = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+        var plainVersion = $"http://{node.Ip}:2375/version";
         try
         {
-            var r = await service.Admin.PostAsync(url, null);
-            Assert.Equal(HttpStatusCode.BadGateway, r.StatusCode);
-            var steps = (await r.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("steps").EnumerateArray().Select(s => s.GetString()!).ToArray();
-            Assert.Equal(3, steps.Length);
-            Assert.Equal($"Issuing the server certificate for {node.Ip}: done", steps[0]);
-            Assert.Equal($"Installing the certificates in {NodeTls}: CA and server certificate in {NodeTls}", steps[1]);
-            Assert.StartsWith("Configuring Docker for TLS: FAILED: ", steps[2]);
-            Assert.Contains("not Alpine's docker service", steps[2]);
+            var steps = await Steps(await service.Admin.PostAsync(url + "?closePlain=false", null));
+            Assert.Equal(6, steps.Length);
+            Assert.StartsWith($"Connecting to {node.Ip}:2376 with the client certificate: Docker ", steps[4]);
+            Assert.EndsWith("answers over TLS", steps[4]);
+            Assert.Equal($"Node {node.Name} is secured; its plain port 2375 stays open.", steps[5]);
+            status = await service.Admin.GetFromJsonAsync<JsonElement>(url);
+            Assert.True(status.GetProperty("secured").GetBoolean());
+            Assert.False(status.GetProperty("plainClosed").GetBoolean());
+            Assert.True(status.GetProperty("serverNotAfter").GetDateTime() > DateTime.UtcNow.AddYears(1));
+            Assert.True(status.GetProperty("clientNotAfter").GetDateTime() > DateTime.UtcNow.AddYears(1));
+            // The program's client goes over TLS on 2376 with the client certificate; the plain port still answers.
+            Assert.Equal(DockerClientFactory.TlsPort, service.Docker().Configuration.EndpointBaseUri.Port);
+            Assert.NotNull(await service.Docker().Containers.ListContainersAsync(new()));
+            Assert.Equal(HttpStatusCode.OK, (await service.Admin.GetAsync($"/api/nodes/{node.Name}/containers")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await plain.GetAsync(plainVersion)).StatusCode);
 
-            // What went into the node: the CA, and a server certificate of that CA for the node's IP.
-            var tls = service.Services.GetRequiredService<TlsStore>();
-            Assert.Equal(tls.CaPem(), File.ReadAllText(Path.Combine(NodeTls, "ca.pem")));
-            using var pushed = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(NodeTls, "server.pem")));
-            Assert.True(tls.ValidateServer(this, pushed, null, SslPolicyErrors.None, node.Ip));
+            steps = await Steps(await service.Admin.PostAsync(url + "/renew", null));
+            Assert.Equal(5, steps.Length);
+            Assert.EndsWith("answers over TLS", steps[4]);
+
+            steps = await Steps(await service.Admin.PostAsync(url + "?closePlain=true", null));
+            Assert.Equal("Configuring Docker for TLS: plain port 2375 closed", steps[2]);
+            Assert.True((await service.Admin.GetFromJsonAsync<JsonElement>(url)).GetProperty("plainClosed").GetBoolean());
+            await Assert.ThrowsAsync<HttpRequestException>(() => plain.GetAsync(plainVersion));
+            Assert.Equal(HttpStatusCode.OK, (await service.Admin.GetAsync($"/api/nodes/{node.Name}/containers")).StatusCode);
         }
         finally
         {
-            if (!wasThere && Directory.Exists(NodeTls)) Directory.Delete(NodeTls, true);
+            await MakePlainAsync();
         }
+        Assert.Equal(HttpStatusCode.OK, (await plain.GetAsync(plainVersion)).StatusCode);
+    }
 
-        // Still plain on 2375 and stored unsecured; so renewing is refused.
-        Assert.False(service.Node.Secured);
-        Assert.Equal(HttpStatusCode.OK, (await service.Admin.GetAsync($"/api/nodes/{node.Name}/containers")).StatusCode);
-        Assert.False((await service.Admin.GetFromJsonAsync<JsonElement>(url)).GetProperty("inProgress").GetBoolean());
-        Assert.Equal(HttpStatusCode.Conflict, (await service.Admin.PostAsync(url + "/renew", null)).StatusCode);
+    // Every step done, the answer 200.
+    private static async Task<string[]> Steps(HttpResponseMessage r)
+    {
+        var body = await r.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(r.StatusCode == HttpStatusCode.OK, body.ToString());
+        var steps = body.GetProperty("steps").EnumerateArray().Select(s => s.GetString()!).ToArray();
+        Assert.DoesNotContain(steps, s => s.Contains("FAILED"));
+        return steps;
+    }
+
+    // Leaves the node as the suite found it: Docker plain on 2375 with no DOCKER_OPTS, no relay, no certificates, and
+    // the node stored unsecured. Done in the node's OS through its init (stubs/node), as a helper would.
+    private async Task MakePlainAsync()
+    {
+        const string script = """
+            sed -i '/^DOCKER_OPTS/d' /etc/conf.d/docker
+            [ -f /run/jellydock-plain.pid ] && kill $(cat /run/jellydock-plain.pid)
+            rm -rf /etc/docker/tls /etc/local.d/15-jellydock-plain.start /run/jellydock-plain.pid
+            rc-service docker restart
+            """;
+        using var p = Process.Start("sh", ["-c", "nsenter -t $(pgrep -P $(cat /run/jdnode.pid)) -m -p -- sh -c \"$0\"", script])!;
+        await p.WaitForExitAsync();
+        Assert.Equal(0, p.ExitCode);
+        var nodes = service.Services.GetRequiredService<NodeStore>();
+        nodes.Upsert(nodes.All()[0] with { Secured = false, PlainClosed = false });
+        for (var i = 0; ; i++)
+        {
+            try { await service.Docker().System.PingAsync(); return; }
+            catch (Exception) when (i < 60) { await Task.Delay(1000); }
+        }
     }
 
     [Fact]
