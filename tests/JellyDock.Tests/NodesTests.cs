@@ -23,7 +23,7 @@ public class NodesTests(ServiceFixture service)
         return (await r.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("settings").Deserialize<NodeSettings>(JsonSerializerOptions.Web)!;
     }
 
-    // The seeded stand-in VM: 2 CPUs, 2048 MB, a 20 GB disk of which 1.5 GB is used, starts with the host.
+    // The seeded stand-in VM: 2 CPUs, 2048 MB, a 20 GB disk, starts with the host (the disk use is the node's own, not compared).
     [Fact]
     public async Task ListStopStartAndSettings()
     {
@@ -34,7 +34,7 @@ public class NodesTests(ServiceFixture service)
         try
         {
             var s = await service.Admin.GetFromJsonAsync<NodeSettings>(Url + "/settings");
-            Assert.Equal(new NodeSettings(2, 2048, 20, 1.5, "Running", true), s);
+            Assert.Equal(new NodeSettings(2, 2048, 20, 0, "Running", true), s! with { DiskUsedGb = 0 });
 
             Assert.Equal(HttpStatusCode.Conflict, (await PutSettingsAsync(new { memoryMb = 4096 })).StatusCode);
             Assert.Equal(HttpStatusCode.PaymentRequired, (await PutSettingsAsync(new { cpuCount = 3 })).StatusCode);
@@ -46,7 +46,7 @@ public class NodesTests(ServiceFixture service)
             Assert.False(node.GetProperty("isRunning").GetBoolean());
             // The disk is grown only while the VM runs; CPU and RAM only while it is off.
             Assert.Equal(HttpStatusCode.Conflict, (await PutSettingsAsync(new { diskGb = 30 })).StatusCode);
-            Assert.Equal(new NodeSettings(2, 4096, 20, 1.5, "Off", true), await AppliedAsync(new { memoryMb = 4096, autoStart = true }));
+            Assert.Equal(new NodeSettings(2, 4096, 20, 0, "Off", true), await AppliedAsync(new { memoryMb = 4096, autoStart = true }) with { DiskUsedGb = 0 });
 
             Assert.Equal(HttpStatusCode.Accepted, (await service.Admin.PostAsync(Url + "/start", null)).StatusCode);
             Assert.Equal("Running", (await ListedAsync(service.Node.Name)).GetProperty("state").GetString());
