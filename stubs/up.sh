@@ -41,6 +41,8 @@ ip -n jdnode route replace default via "$JellyDock__HostIp"
 # TERM; its child, the node's init, then gets TERM).
 state=$(ps -o stat= -p "$(cat /run/jdnode.pid 2>/dev/null)" 2>/dev/null) || state=Z
 if [ "${state#Z}" != "$state" ]; then  # no node process, or only what is left of a killed one
+  # the dockerd of a node that was just killed may still be shutting down, holding its data root
+  wait_for sh -c '! pgrep -f -- "--data-root /var/lib/jdnode-docke[r]"'
   mkdir -p /var/lib/jdnode-docker /var/lib/jdnode-containerd
   rm -rf /run/jdnode
   mkdir /run/jdnode
