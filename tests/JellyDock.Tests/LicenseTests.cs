@@ -67,6 +67,7 @@ public class LicenseTests(ServiceFixture service)
         var name = service.Node.Name;
         var vm = PowerShellRunner.Q(name);
         vcpus.Record(name, 2); // the count JellyDock gave it
+        await vcpus.StopAsync(default); // the program's own watch sleeps meanwhile, so no pass of it lands in between
         try
         {
             await PowerShellRunner.RunAsync($"Set-VMProcessor -VMName {vm} -Count 4");
@@ -87,6 +88,7 @@ public class LicenseTests(ServiceFixture service)
             await PowerShellRunner.RunAsync($"Set-VMProcessor -VMName {vm} -Count 2; Start-VM -Name {vm}");
             await Check(vcpus);
             await service.Services.GetRequiredService<LicenseService>().VCpusAsync(default, fresh: true);
+            await vcpus.StartAsync(default);
         }
         Assert.Empty(vcpus.Alerts);
     }
