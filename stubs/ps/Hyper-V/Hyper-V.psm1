@@ -144,7 +144,7 @@ function New-VM {
             $s.vhds += @{ Path = $NewVHDPath; Size = $NewVHDSizeBytes; FileSize = 4MB; ParentPath = $null }
         }
         $v = [ordered]@{ Name = $Name; Id = [string](New-Guid); State = 'Off'; Generation = $Generation; ProcessorCount = 1; MemoryStartup = $MemoryStartupBytes
-        AutomaticStartAction = 'StartIfRunning'; AutomaticStartDelay = 0; ParentSnapshotId = $null; SwitchName = $SwitchName
+            AutomaticStartAction = 'StartIfRunning'; AutomaticStartDelay = 0; ParentSnapshotId = $null; SwitchName = $SwitchName
             Disks = @($NewVHDPath | Where-Object { $_ }); DvdDrives = @(); SecureBoot = 'On'; FirstBootDevice = $null; ComPorts = @{}; IntegrationServices = @() }
         $s.vms += $v
         ConvertTo-VMObject $v
