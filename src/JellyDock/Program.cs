@@ -44,9 +44,14 @@ var builder = WebApplication.CreateBuilder(webApplication);
 
 // The installer stores service settings in ProgramData. Failing to load that file
 // must not prevent a normal background service from starting.
-builder.Configuration.AddJsonFile(
-    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "JellyDock", "settings.json"),
-    optional: true, reloadOnChange: false);
+builder.Configuration.AddJsonFile(settings =>
+{
+    settings.Path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "JellyDock", "settings.json");
+    settings.Optional = true;
+    settings.ReloadOnChange = false;
+    settings.OnLoadException = failed => failed.Ignore = true;
+    settings.ResolveFileProvider();
+});
 
 // Network settings must exist before the listener is created and survive updates.
 var vmRoot = builder.Configuration["JellyDock:VmPath"] ?? new JellyDockOptions().VmPath;

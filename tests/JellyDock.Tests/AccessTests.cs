@@ -107,6 +107,8 @@ public class AccessTests(ServiceFixture service)
 
             var asOp = await SignIn("tauth-operator");
             Assert.Equal(HttpStatusCode.Forbidden, (await asOp.PostAsync(Stop(node, "tauth-other"), null)).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await asOp.GetAsync($"/api/nodes/{node}/containers/tauth-other/logs")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await asOp.DeleteAsync($"/api/nodes/{node}/containers/tauth-other")).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, (await asOp.PostAsync(Stop("other-node"), null)).StatusCode);
             foreach (var shared in new[] { "images", "volumes", "networks" })
                 Assert.Equal(HttpStatusCode.Forbidden, (await asOp.GetAsync($"/api/nodes/{node}/{shared}")).StatusCode);

@@ -29,6 +29,29 @@ public class ResourcesTests(ServiceFixture service)
         Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
         Assert.Contains("tres-nosuch", (await missing.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
 
+        // An error the daemon reports within the pull's stream: a layer gone from the registry.
+        using var docker = service.Docker();
+        const string broken = "10.77.0.1:5000/tres-broken";
+        var made = await docker.Containers.CreateContainerAsync(new CreateContainerParameters { Image = "busybox:latest", Cmd = ["sh", "-c", "head -c 100000 /dev/urandom > /junk"] });
+        try
+        {
+            await docker.Containers.StartContainerAsync(made.ID, new ContainerStartParameters());
+            await docker.Containers.WaitContainerAsync(made.ID);
+            await docker.Images.CommitContainerChangesAsync(new CommitContainerChangesParameters { ContainerID = made.ID, RepositoryName = broken, Tag = "1" });
+        }
+        finally { await docker.Containers.RemoveContainerAsync(made.ID, new ContainerRemoveParameters { Force = true }); }
+        await docker.Images.PushImageAsync(broken, new ImagePushParameters { Tag = "1" }, new AuthConfig(), new Progress<JSONMessage>());
+        await docker.Images.DeleteImageAsync(broken + ":1", new ImageDeleteParameters());
+        using (var registry = new HttpClient())
+        {
+            registry.DefaultRequestHeaders.Add("Accept", "application/vnd.docker.distribution.manifest.v2+json");
+            var layer = (await registry.GetFromJsonAsync<JsonElement>("http://10.77.0.1:5000/v2/tres-broken/manifests/1"))
+                .GetProperty("layers").EnumerateArray().Last().GetProperty("digest").GetString()!["sha256:".Length..];
+            File.Delete($"/var/lib/jdnode-registry/docker/registry/v2/blobs/sha256/{layer[..2]}/{layer}/data");
+        }
+        var partial = await service.Admin.PostAsJsonAsync($"{Api}/images/pull", new { image = broken + ":1" });
+        Assert.Equal(HttpStatusCode.BadRequest, partial.StatusCode);
+
         // Removing by tag only untags: the image stays for busybox:latest and alpine:3.20.
         Assert.Equal(HttpStatusCode.NoContent, (await service.Admin.DeleteAsync($"{Api}/images?id={Uri.EscapeDataString(pulled)}")).StatusCode);
         var images = await List("images");
@@ -36,7 +59,6 @@ public class ResourcesTests(ServiceFixture service)
         Assert.Contains(images, i => i.GetProperty("tags").EnumerateArray().Any(t => t.GetString() == "busybox:latest"));
 
         // A dangling image of our own: an untagged commit of a container.
-        using var docker = service.Docker();
         var c = await docker.Containers.CreateContainerAsync(new CreateContainerParameters { Image = "busybox:latest", Name = "tres-commit" });
         string dangling;
         try { dangling = (await docker.Images.CommitContainerChangesAsync(new CommitContainerChangesParameters { ContainerID = c.ID, Changes = ["LABEL tres=1"] })).ID; }

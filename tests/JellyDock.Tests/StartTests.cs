@@ -15,6 +15,14 @@ public class StartTests
         foreach (var a in new[] { typeof(JellyDock.AppInfo).Assembly.Location, "--no-browser" }) start.ArgumentList.Add(a);
         start.Environment["JellyDock__VmPath"] = data;
         start.Environment["JELLYDOCK_HYPERV_STATE"] = Path.Combine(data, "hyperv.json");
+        // A broken settings file of the installer does not keep the service from starting.
+        var settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "JellyDock", "settings.json");
+        var ownSettings = !Directory.Exists(Path.GetDirectoryName(settings));
+        if (ownSettings)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(settings)!);
+            File.WriteAllText(settings, "{ \"JellyDock\": {");
+        }
         using var process = Process.Start(start)!;
         try
         {
@@ -37,6 +45,7 @@ public class StartTests
             Process.Start("kill", ["-TERM", process.Id.ToString()])!.WaitForExit();
             if (!process.WaitForExit(20000)) process.Kill(entireProcessTree: true);
             Directory.Delete(data, true);
+            if (ownSettings) Directory.Delete(Path.GetDirectoryName(settings)!, true);
         }
     }
 }

@@ -11,6 +11,7 @@ using JellyDock.Controllers;
 using JellyDock.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 
 namespace JellyDock.Tests;
 
@@ -81,6 +82,11 @@ public class WebhooksTests(ServiceFixture service)
             Assert.Contains("Docker API", d.Error);
         }
         finally { hooks.Delete(hook.Id); }
+
+        // The plain port is a setting: on another port it is refused the same way.
+        var moved = ActivatorUtilities.CreateInstance<WebhookService>(service.Services, Options.Create(new JellyDockOptions { DockerPort = 2377 }));
+        var other = await moved.TestAsync(new Webhook("tfwd-moved", "h", $"http://{service.Node.Ip}:2377/containers/json", "generic", "", false, false, [], [], []));
+        Assert.Contains("Docker API", other.Error);
     }
 
     [Fact]

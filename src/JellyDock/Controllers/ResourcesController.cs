@@ -108,7 +108,7 @@ public partial class ResourcesController : ControllerBase
             await client.Images.CreateImageAsync(
                 new ImagesCreateParameters { FromImage = image, Tag = tag },
                 null,
-                new Progress<JSONMessage>(m =>
+                new InlineProgress<JSONMessage>(m =>
                 {
                     if (!string.IsNullOrEmpty(m.ErrorMessage)) pullError = m.ErrorMessage;
                 }),
@@ -527,7 +527,10 @@ public partial class ResourcesController : ControllerBase
         }
         catch (Exception ex)
         {
-            return Fail(ex);
+            var failed = Fail(ex);
+            if (!Response.HasStarted) return failed;
+            HttpContext.Abort(); // the body has begun: a cut connection tells the browser the file is incomplete
+            return new EmptyResult();
         }
     }
 

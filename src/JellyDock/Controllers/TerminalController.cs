@@ -156,6 +156,7 @@ public class TerminalController : ControllerBase
                 await SendControl(socket, new { type = "exit", code = exitCode }, CancellationToken.None);
 
             cts.Cancel();
+            await Task.WhenAll(reader, writer); // the stream and cts are disposed on return
             await CloseAsync(socket);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

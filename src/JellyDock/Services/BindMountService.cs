@@ -311,6 +311,7 @@ public partial class BindMountService(NodeStore nodes, GuestDiskService guest, D
         await _gate.WaitAsync(ct);
         try
         {
+            s = Load(); // what EnsureAsync recorded meanwhile stays
             // Lazy unmount, drop the fstab line, unlock the directory and remove it.
             var cleanup = $"umount -l '{entry.MountPoint}' 2>/dev/null || true\n" +
                           $"grep -v ' {entry.MountPoint} cifs ' /etc/fstab > /etc/fstab.jd || true\ncat /etc/fstab.jd > /etc/fstab; rm -f /etc/fstab.jd\n" +

@@ -166,7 +166,7 @@ public class GuestDiskService(DockerClientFactory factory, ILogger<GuestDiskServ
         {
             string? error = null;
             await client.Images.CreateImageAsync(new ImagesCreateParameters { FromImage = Image, Tag = Tag }, null,
-                new Progress<JSONMessage>(m => { if (!string.IsNullOrEmpty(m.ErrorMessage)) error = m.ErrorMessage; }), ct);
+                new InlineProgress<JSONMessage>(m => { if (!string.IsNullOrEmpty(m.ErrorMessage)) error = m.ErrorMessage; }), ct);
             if (error is not null)
                 throw new InvalidOperationException($"Could not pull {Image}:{Tag}: {error}");
         }

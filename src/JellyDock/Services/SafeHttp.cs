@@ -9,11 +9,10 @@ namespace JellyDock.Services;
 /// </summary>
 public static class SafeHttp
 {
-    /// <summary>Docker API ports on a node: plain (JellyDockOptions.DockerPort's default) and TLS.</summary>
-    private static readonly int[] DockerPorts = [2375, 2376];
-
-    public static HttpClient Create(NodeStore nodes, TimeSpan timeout)
+    public static HttpClient Create(NodeStore nodes, TimeSpan timeout, int plainPort)
     {
+        // Docker API ports on a node: plain (JellyDockOptions.DockerPort) and TLS.
+        int[] dockerPorts = [plainPort, 2376];
         var handler = new SocketsHttpHandler
         {
             // A redirect could point at a node's Docker port.
@@ -22,7 +21,7 @@ public static class SafeHttp
             {
                 var port = context.DnsEndPoint.Port;
                 var addresses = await Dns.GetHostAddressesAsync(context.DnsEndPoint.Host, ct);
-                if (DockerPorts.Contains(port))
+                if (dockerPorts.Contains(port))
                 {
                     var nodeIps = nodes.All()
                         .Select(n => IPAddress.TryParse(n.Ip, out var ip) ? Plain(ip) : null)

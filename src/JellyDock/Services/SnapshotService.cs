@@ -127,7 +127,10 @@ namespace JellyDock.Services
                     if (read != null) return _schedules = new(read, StringComparer.OrdinalIgnoreCase);
                 }
             }
-            catch (Exception ex) { _log.LogWarning("Reading {File} failed: {Message}", FilePath, ex.Message); }
+            catch (Exception ex) when (ex is not IOException and not UnauthorizedAccessException) // a locked file fails this call and is read again next time
+            {
+                _log.LogWarning("Reading {File} failed: {Message}", FilePath, ex.Message);
+            }
             return _schedules = new(StringComparer.OrdinalIgnoreCase);
         }
 

@@ -6,6 +6,7 @@ using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using Docker.DotNet;
 using Docker.DotNet.Models;
+using Microsoft.Extensions.Options;
 
 namespace JellyDock.Services;
 
@@ -99,14 +100,14 @@ public partial class WebhookService : BackgroundService
     private readonly List<Delivery> _deliveries = [];
 
     public WebhookService(NodeStore nodes, HyperVService hyperV, DockerClientFactory factory, WebhookStore store,
-        ILogger<WebhookService> log)
+        IOptions<JellyDockOptions> options, ILogger<WebhookService> log)
     {
         _nodes = nodes;
         _hyperV = hyperV;
         _factory = factory;
         _store = store;
         _log = log;
-        Http = SafeHttp.Create(nodes, TimeSpan.FromSeconds(10));
+        Http = SafeHttp.Create(nodes, TimeSpan.FromSeconds(10), options.Value.DockerPort);
     }
 
     /// <summary>Recent deliveries and their results, newest first.</summary>

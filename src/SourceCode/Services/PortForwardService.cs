@@ -418,6 +418,7 @@ public class PortForwardService : BackgroundService
             foreach (int port in owned.Where(p => !mappings.Any(m => NatMappings.IsAnyAddressTcp(m) && m.ExternalPort == p)).ToList())
             {
                 owned.Remove(port);
+                _natActive.Remove(port);
                 changed = true;
             }
 

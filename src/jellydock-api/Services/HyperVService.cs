@@ -172,7 +172,7 @@ public class HyperVService(ILogger<HyperVService> log)
         return PowerShellRunner.RunAsync(
             "$ns = 'root\\virtualization\\v2'\r\n" +
             "$n = " + PowerShellRunner.Q(vmName) + "\r\n" +
-            "$vm = Get-WmiObject -Namespace $ns -Class Msvm_ComputerSystem -Filter (\"ElementName='\" + $n.Replace(\"'\", \"''\") + \"'\")\r\n" +
+            "$vm = Get-WmiObject -Namespace $ns -Class Msvm_ComputerSystem -Filter (\"ElementName='\" + $n.Replace('\\', '\\\\').Replace(\"'\", \"\\'\") + \"'\")\r\n" +
             "if (-not $vm) { throw 'The VM does not exist.' }\r\n" +
             "$svc = Get-WmiObject -Namespace $ns -Class Msvm_VirtualSystemManagementService\r\n" +
             "$item = ([wmiclass]'root\\virtualization\\v2:Msvm_KvpExchangeDataItem').CreateInstance()\r\n" +

@@ -17,7 +17,13 @@ public class LegacyCleanup(IOptions<JellyDockOptions> options, ILogger<LegacyCle
             if (File.Exists(webAccess)) File.Delete(webAccess);
             var installers = Path.Combine(program, "desktop");
             if (Directory.Exists(installers)) Directory.Delete(installers, true);
-
+        }
+        catch (Exception ex)
+        {
+            log.LogWarning("Cleaning up settings of earlier versions failed: {Message}", ex.Message);
+        }
+        try
+        {
             if (!OperatingSystem.IsWindows()) return;
             await PowerShellRunner.RunAsync(
                 "Remove-NetFirewallRule -DisplayName 'JellyDock web interface' -ErrorAction SilentlyContinue\n" +

@@ -103,7 +103,7 @@ namespace JellyDock.Services
             {
                 _checkedAt = DateTime.UtcNow;
                 _error = error == null ? null : "Update check failed: " + error;
-                if (manifest != null) { _manifest = manifest; _manifestUri = uri; }
+                if (error == null) { _manifest = manifest; _manifestUri = uri; }
             }
             return 0;
         }
