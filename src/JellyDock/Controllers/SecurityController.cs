@@ -4,7 +4,7 @@ using Microsoft.Extensions.Options;
 
 namespace JellyDock.Controllers;
 
-/// <summary>TLS-skyddet f&ouml;r en node: l&auml;s l&auml;get, aktivera det och f&ouml;rnya certifikaten.</summary>
+/// <summary>TLS-skyddet för en node: läs läget, aktivera det och förnya certifikaten.</summary>
 [ApiController]
 [Route("api/nodes/{name}/security")]
 public class SecurityController : ControllerBase
@@ -26,7 +26,7 @@ public class SecurityController : ControllerBase
 
     /// <summary>
     /// Hämtar nodens skyddsläge. Klient-certifikatets utgång läses från
-    /// (<see cref="TlsStore.ClientNotAfter"/>) &mdash; servercertifikatets l&auml;ses fr&aring;n noden sj&auml;lv.
+    /// (<see cref="TlsStore.ClientNotAfter"/>) — servercertifikatets läses från noden själv.
     /// </summary>
     [HttpGet]
     public async Task<IActionResult> Status(string name, CancellationToken ct)
@@ -51,7 +51,7 @@ public class SecurityController : ControllerBase
         });
     }
 
-    /// <summary>F&ouml;rnyar nodens certifikat.</summary>
+    /// <summary>Förnyar nodens certifikat.</summary>
     [HttpPost("renew")]
     public async Task<IActionResult> Renew(string name, CancellationToken ct)
     {
@@ -71,7 +71,7 @@ public class SecurityController : ControllerBase
         }
     }
 
-    /// <summary>Aktiverar TLS-skyddet; med closePlain st&auml;ngs nodens okrypterade port.</summary>
+    /// <summary>Aktiverar TLS-skyddet; med closePlain stängs nodens okrypterade port.</summary>
     [HttpPost]
     public async Task<IActionResult> Secure(string name, [FromQuery] bool closePlain = true, CancellationToken ct = default)
     {

@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace JellyDock.Controllers;
 
-/// <summary>F&ouml;rsta uppstartens guidade skapande av den f&ouml;rsta Jellyfin-noden.</summary>
+/// <summary>Första uppstartens guidade skapande av den första Jellyfin-noden.</summary>
 [ApiController]
 [Route("api/setup")]
 public class SetupController : ControllerBase
@@ -20,8 +20,8 @@ public class SetupController : ControllerBase
     }
 
     /// <summary>
-    /// L&auml;get f&ouml;r guiden: kontrollerna av de n&ouml;dv&auml;ndiga delarna, det p&aring;g&aring;ende jobbet
-    /// och inst&auml;llningarna.
+    /// Läget för guiden: kontrollerna av de nödvändiga delarna, det pågående jobbet
+    /// och inställningarna.
     /// </summary>
     [HttpGet("status")]
     public async Task<IActionResult> Status()
@@ -42,11 +42,11 @@ public class SetupController : ControllerBase
         }
     }
 
-    /// <summary>Startar skapandet som ett bakgrundsjobb &mdash; returnerar 202 med jobbet.</summary>
+    /// <summary>Startar skapandet som ett bakgrundsjobb — returnerar 202 med jobbet.</summary>
     [HttpPost("create")]
     public async Task<IActionResult> Create([FromBody] SetupRequest req, CancellationToken ct)
     {
-        // Licensverket f&aring;r avg&ouml;ra skapandet innan n&aring;got jobb startar.
+        // Licensverket får avgöra skapandet innan något jobb startar.
         var overLimit = await _license.CheckVCpusAsync(req.CpuCount, ct);
         if (overLimit is not null)
             return StatusCode(StatusCodes.Status402PaymentRequired, new { error = overLimit, entitlement = "license" });
@@ -56,7 +56,7 @@ public class SetupController : ControllerBase
     }
 }
 
-/// <summary>Body med s&ouml;kv&auml;gen till en delad mapp.</summary>
+/// <summary>Body med sökvägen till en delad mapp.</summary>
 public record SharedFolderRequest(string Path);
 
 /// <summary>Bindmounts som delas till samtliga noder (avsnittet Delade mappar i installationspanelen).</summary>
@@ -79,7 +79,7 @@ public class SharedFoldersController : ControllerBase
     [HttpGet]
     public IActionResult List() => Ok(_binds.List());
 
-    /// <summary>Tar bort den delade mappen fr&aring;n noden.</summary>
+    /// <summary>Tar bort den delade mappen från noden.</summary>
     [HttpPost("{node}/remove")]
     public async Task<IActionResult> Remove(string node, [FromBody] SharedFolderRequest body, CancellationToken ct)
     {
@@ -104,13 +104,13 @@ public class SharedFoldersController : ControllerBase
     }
 }
 
-/// <summary>Body f&ouml;r att ta en &ouml;gonblicksbild av den valda noden.</summary>
+/// <summary>Body för att ta en ögonblicksbild av den valda noden.</summary>
 public record CreateSnapshotRequest(string Name);
 
-/// <summary>Body f&ouml;r att st&auml;lla in den valda nodens automatiska &ouml;gonblicksbilder.</summary>
+/// <summary>Body för att ställa in den valda nodens automatiska ögonblicksbilder.</summary>
 public record ScheduleRequest(bool Enabled, string Time, int Keep);
 
-/// <summary>&Ouml;gonblicksbilder &mdash; lista, ta, &aring;terst&auml;ll, radera och schema &mdash; per nod.</summary>
+/// <summary>Ögonblicksbilder — lista, ta, återställ, radera och schema — per nod.</summary>
 [ApiController]
 [Route("api/nodes/{name}/snapshots")]
 public partial class SnapshotsController : ControllerBase
@@ -133,7 +133,7 @@ public partial class SnapshotsController : ControllerBase
         @"^[0-9a-fA-F]{8}(-[0-9a-fA-F]{4}){3}-[0-9a-fA-F]{12}$")]
     private static partial System.Text.RegularExpressions.Regex GuidPattern();
 
-    /// <summary>Den valda nodens &ouml;gonblicksbilder med metadata &mdash; plus schemat.</summary>
+    /// <summary>Den valda nodens ögonblicksbilder med metadata — plus schemat.</summary>
     [HttpGet]
     public async Task<IActionResult> List(string name)
     {
@@ -157,7 +157,7 @@ public partial class SnapshotsController : ControllerBase
         }
     }
 
-    /// <summary>Tar en manuell &ouml;gonblicksbild av den valda noden.</summary>
+    /// <summary>Tar en manuell ögonblicksbild av den valda noden.</summary>
     [HttpPost]
     public async Task<IActionResult> Create(string name, [FromBody] CreateSnapshotRequest body, CancellationToken ct)
     {
@@ -177,7 +177,7 @@ public partial class SnapshotsController : ControllerBase
         }
     }
 
-    /// <summary>Återställer den valda noden till den här &ouml;gonblicksbilden.</summary>
+    /// <summary>Återställer den valda noden till den här ögonblicksbilden.</summary>
     [HttpPost("{id}/restore")]
     public async Task<IActionResult> Restore(string name, string id, CancellationToken ct)
     {
@@ -200,7 +200,7 @@ public partial class SnapshotsController : ControllerBase
         }
     }
 
-    /// <summary>Raderar en &ouml;gonblicksbild av den valda noden.</summary>
+    /// <summary>Raderar en ögonblicksbild av den valda noden.</summary>
     [HttpDelete("{id}")]
     public async Task<IActionResult> Delete(string name, string id, CancellationToken ct)
     {
@@ -223,7 +223,7 @@ public partial class SnapshotsController : ControllerBase
     }
 
     /// <summary>
-    /// Slår den valda nodens automatiska &ouml;gonblicksbilder till eller från, ställer tiden och
+    /// Slår den valda nodens automatiska ögonblicksbilder till eller från, ställer tiden och
     /// hur många som behålls.
     /// </summary>
     [HttpPut("schedule")]

@@ -8,8 +8,8 @@ using Microsoft.Extensions.Hosting.WindowsServices;
 namespace JellyDock.Controllers;
 
 /// <summary>
-/// Fakta om panelns egen process: om den redan k&ouml;rs som Windows-tj&auml;nst, om den har
-/// administrat&ouml;rsr&auml;ttigheter, hur tj&auml;nsten &auml;r installerad och vilken version den &auml;r.
+/// Fakta om panelns egen process: om den redan körs som Windows-tjänst, om den har
+/// administratörsrättigheter, hur tjänsten är installerad och vilken version den är.
 /// </summary>
 [ApiController]
 [Route("api/system")]
@@ -63,5 +63,5 @@ public class SystemController : ControllerBase
     }
 }
 
-/// <summary>Installationens egen Windows-tj&auml;nst, i den form panelen beh&ouml;ver.</summary>
+/// <summary>Installationens egen Windows-tjänst, i den form panelen behöver.</summary>
 public record ServiceInfo(bool Installed, string? StartMode, string? State);
