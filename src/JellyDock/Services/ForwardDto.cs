@@ -1,5 +1,3 @@
-using JellyDock.Services;
-
 namespace JellyDock.Services;
 
 /// <summary>Forward entry row: the port, which node it targets, an error text,

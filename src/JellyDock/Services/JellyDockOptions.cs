@@ -1,6 +1,3 @@
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-
 namespace JellyDock.Services
 {
     public class JellyDockOptions
