@@ -11,7 +11,7 @@ using Microsoft.AspNetCore.HttpOverrides;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Hosting.WindowsServices;
 
-var webApplication = new WebApplicationOptions
+var webOptions = new WebApplicationOptions
 {
     Args = args,
     ContentRootPath = AppContext.BaseDirectory
@@ -40,7 +40,7 @@ bool StartInstalledService()
     catch { return false; }
 }
 
-var builder = WebApplication.CreateBuilder(webApplication);
+var builder = WebApplication.CreateBuilder(webOptions);
 
 // The installer stores service settings in ProgramData. Failing to load that file
 // must not prevent a normal background service from starting.

@@ -94,8 +94,8 @@ public class ForwardsTests(ServiceFixture service)
     public void PortBookkeepingRules()
     {
         Port[] ports = [new() { PublicPort = 80, Type = "tcp" }, new() { PublicPort = 443, Type = "TCP" }, new() { PublicPort = 53, Type = "udp" }];
-        Assert.Equal([80, 443], PortForwardService.Tcp(ports, "tcp").Order());
-        Assert.Equal([53], PortForwardService.Tcp(ports, "udp"));
+        Assert.Equal([80, 443], PortForwardService.PublicPorts(ports, "tcp").Order());
+        Assert.Equal([53], PortForwardService.PublicPorts(ports, "udp"));
 
         var nat = new NatNetwork("n", NatNetwork.ToUInt(IPAddress.Parse("10.77.0.0")), 24);
         Assert.True(nat.Contains("10.77.0.2"));

@@ -261,14 +261,14 @@ public class NodesController(NodeStore nodes, HyperVService hyperV, DockerClient
                         new ContainersListParameters { All = true }, ct);
                 },
                 ct, log);
-            var all2 = all.Where(c => !c.Labels.ContainsKey("jellydock.internal")).ToList(); // internal temps are never offered
+            var containers = all.Where(c => !c.Labels.ContainsKey("jellydock.internal")).ToList(); // internal temps are never offered
             bool CanSee(ContainerListResponse c) => access.CanControlName(
                 User, node.Name, DescribeContainer(c), Label(c, "com.docker.compose.project"));
-            var stackOpen = all2
+            var stackOpen = containers
                 .Where(c => Label(c, "com.docker.compose.project") is not null)
                 .GroupBy(c => Label(c, "com.docker.compose.project")!)
                 .ToDictionary(g => g.Key, g => g.All(CanSee));
-            var list = all2
+            var list = containers
                 .Where(c => !access.IsOperator(User) || CanSee(c))
                 .Select(c =>
                 {

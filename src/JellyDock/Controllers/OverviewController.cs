@@ -190,8 +190,8 @@ public class OverviewController : ControllerBase
             timeout.CancelAfter(TimeSpan.FromSeconds(6));
             using var client = factory.Create(node, DockerClientFactory.QuickTimeout);
             var all = await client.Containers.ListContainersAsync(new ContainersListParameters { All = true }, timeout.Token);
-            var running2 = all.Where(c => c.State == "running").ToList();
-            return (new OverviewNode(node.Name, state, true, node.Ip, true, null, all.Count, running2.Count), running2);
+            var runningContainers = all.Where(c => c.State == "running").ToList();
+            return (new OverviewNode(node.Name, state, true, node.Ip, true, null, all.Count, runningContainers.Count), runningContainers);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)

@@ -24,15 +24,15 @@ public class HyperVService(ILogger<HyperVService> log)
     /// <summary>Oldest first. Snapshots whose name starts with <see cref="AutoPrefix"/> count as automatic.</summary>
     public async Task<List<SnapshotInfo>> GetSnapshotsAsync(string vmName)
     {
-        var lines = await PowerShellRunner.RunAsync(
+        var json = await PowerShellRunner.RunAsync(
                 "$vm = " + PowerShellRunner.Q(vmName) + "\r\n" +
                 "$cur = [string](Get-VM -Name $vm).ParentSnapshotId\r\n" +
                 "$items = @(Get-VMSnapshot -VMName $vm | Sort-Object CreationTime | ForEach-Object {\r\n" +
                 "  @{ id = [string]$_.Id; name = $_.Name; created = $_.CreationTime.ToUniversalTime().ToString('o'); type = [string]$_.SnapshotType; current = ([string]$_.Id -eq $cur) } })\r\n" +
                 "ConvertTo-Json -InputObject $items -Compress");
         var list = new List<SnapshotInfo>();
-        if (string.IsNullOrWhiteSpace(lines)) return list;
-        using var doc = JsonDocument.Parse(lines);
+        if (string.IsNullOrWhiteSpace(json)) return list;
+        using var doc = JsonDocument.Parse(json);
         foreach (var e in doc.RootElement.EnumerateArray())
         {
             var name = e.GetProperty("name").GetString() ?? "";

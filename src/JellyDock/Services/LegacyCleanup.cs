@@ -12,10 +12,10 @@ public class LegacyCleanup(IOptions<JellyDockOptions> options, ILogger<LegacyCle
     {
         try
         {
-            var program = options.Value.VmPath;
-            var webAccess = Path.Combine(program, "web-access.json");
+            var dataDir = options.Value.VmPath;
+            var webAccess = Path.Combine(dataDir, "web-access.json");
             if (File.Exists(webAccess)) File.Delete(webAccess);
-            var installers = Path.Combine(program, "desktop");
+            var installers = Path.Combine(dataDir, "desktop");
             if (Directory.Exists(installers)) Directory.Delete(installers, true);
         }
         catch (Exception ex)

@@ -68,9 +68,9 @@ public static class NatMappings
         foreach (var line in lines)
         {
             var parts = line.Split('|');
-            if (parts.Length == 6 && int.TryParse(parts[3], out int ep) && int.TryParse(parts[5], out int ip))
+            if (parts.Length == 6 && int.TryParse(parts[3], out int externalPort) && int.TryParse(parts[5], out int internalPort))
             {
-                list.Add(new StaticMapping(parts[0], parts[1], parts[2], ep, parts[4], ip));
+                list.Add(new StaticMapping(parts[0], parts[1], parts[2], externalPort, parts[4], internalPort));
             }
         }
 

@@ -450,7 +450,7 @@ public class PortForwardService : BackgroundService
                     // A mapping of ours to another node has been removed above.
                 }
 
-                if (_natRetryAt.TryGetValue(port, out DateTime retry_at) && DateTime.UtcNow < retry_at)
+                if (_natRetryAt.TryGetValue(port, out DateTime retryAt) && DateTime.UtcNow < retryAt)
                 {
                     continue;
                 }
@@ -560,7 +560,7 @@ public class PortForwardService : BackgroundService
                     }
                 }
 
-                if (_natUdpRetryAt.TryGetValue(port, out DateTime retry_at) && DateTime.UtcNow < retry_at)
+                if (_natUdpRetryAt.TryGetValue(port, out DateTime retryAt) && DateTime.UtcNow < retryAt)
                 {
                     problems.Add(UdpProblem(port, node, _natUdpError.GetValueOrDefault(port) ?? "see the log"));
                     continue;
@@ -655,10 +655,10 @@ public class PortForwardService : BackgroundService
             var bindings = containers.SelectMany(c => c.Ports)
                 .Where(p => p.PublicPort > 0).ToList();
             var published = bindings.Where(p => p.IP is not ("127.0.0.1" or "::1")).ToList();
-            var tcp = Tcp(published, "tcp");
-            var loopback = Tcp(bindings.Where(p => p.IP == "127.0.0.1"), "tcp");
+            var tcp = PublicPorts(published, "tcp");
+            var loopback = PublicPorts(bindings.Where(p => p.IP == "127.0.0.1"), "tcp");
             loopback.ExceptWith(tcp); // only what is not also open on the network address
-            return new PublishedPorts(tcp, Tcp(published, "udp"), loopback);
+            return new PublishedPorts(tcp, PublicPorts(published, "udp"), loopback);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
@@ -827,7 +827,7 @@ public class PortForwardService : BackgroundService
     }
 
     /// <summary>Public ports of the given type among the given port bindings.</summary>
-    internal static HashSet<int> Tcp(IEnumerable<Port> ports, string type)
+    internal static HashSet<int> PublicPorts(IEnumerable<Port> ports, string type)
         => ports.Where(p => string.Equals(p.Type, type, StringComparison.OrdinalIgnoreCase))
             .Select(p => (int)p.PublicPort).ToHashSet();
 }

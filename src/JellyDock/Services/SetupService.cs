@@ -136,7 +136,7 @@ public class SetupService
         if (req.CpuCount is < 1 or > 32) return "CPUs must be between 1 and 32.";
         if (req.DiskGb is < 5 or > 2048) return "Disk must be between 5 and 2048 GB.";
 
-        var d = GetSettings();
+        var defaults = GetSettings();
         string hostIp = string.IsNullOrWhiteSpace(req.HostIp) ? _opt.HostIp : req.HostIp.Trim();
         if (hostIp != _opt.HostIp)
         {
@@ -145,10 +145,10 @@ public class SetupService
             if (ValidateHostIp(hostIp) is { } hostError) return hostError;
         }
         string ip = string.IsNullOrWhiteSpace(req.GuestIp)
-            ? (hostIp == _opt.HostIp ? d.GuestIp : string.Join('.', hostIp.Split('.').Take(3)) + ".10")
+            ? (hostIp == _opt.HostIp ? defaults.GuestIp : string.Join('.', hostIp.Split('.').Take(3)) + ".10")
             : req.GuestIp.Trim();
         if (ValidateGuestIp(ip, hostIp) is { } ipError) return ipError;
-        string vmName = string.IsNullOrWhiteSpace(req.NodeName) ? d.VmName : req.NodeName.Trim();
+        string vmName = string.IsNullOrWhiteSpace(req.NodeName) ? defaults.VmName : req.NodeName.Trim();
         if (!NodeNameRegex.IsMatch(vmName)) return "Node name: 1–32 characters; letters, digits, '-' and '_' only.";
         string vhdPath = Path.Combine(_opt.VmPath, vmName + ".vhdx");
         if (File.Exists(vhdPath))

@@ -63,7 +63,7 @@ public partial class WebhookService : BackgroundService
     private const int LogLines = 60;
 
     /// <summary>Client for outbound deliveries, with a 10 s timeout.</summary>
-    private readonly HttpClient Http;
+    private readonly HttpClient _http;
 
     private enum NodeStatus { Unknown, Online, Offline, DockerDown }
 
@@ -107,7 +107,7 @@ public partial class WebhookService : BackgroundService
         _factory = factory;
         _store = store;
         _log = log;
-        Http = SafeHttp.Create(nodes, TimeSpan.FromSeconds(10), options.Value.DockerPort);
+        _http = SafeHttp.Create(nodes, TimeSpan.FromSeconds(10), options.Value.DockerPort);
     }
 
     /// <summary>Recent deliveries and their results, newest first.</summary>
@@ -418,7 +418,7 @@ public partial class WebhookService : BackgroundService
                 var mac = HMACSHA256.HashData(Encoding.UTF8.GetBytes(hook.Secret), Encoding.UTF8.GetBytes(body));
                 req.Headers.TryAddWithoutValidation("X-JellyDock-Signature", "sha256=" + Convert.ToHexString(mac).ToLowerInvariant());
             }
-            using var res = await Http.SendAsync(req);
+            using var res = await _http.SendAsync(req);
             status = (int)res.StatusCode;
             if (!res.IsSuccessStatusCode)
                 error = $"HTTP {status}: " + Truncate(await res.Content.ReadAsStringAsync(), 200);
