@@ -57,7 +57,7 @@ builder.Configuration.AddJsonFile(settings =>
 var vmRoot = builder.Configuration["JellyDock:VmPath"] ?? new JellyDockOptions().VmPath;
 builder.Configuration.AddJsonFile(Path.Combine(vmRoot, "network.json"), optional: true, reloadOnChange: false);
 builder.WebHost.UseUrls(WebAddress.ListenUrls(builder.Configuration["JellyDock:HostIp"]));
-const string browserUrl = "http://localhost:5757";
+const string browserUrl = WebAddress.LocalUrl;
 var launchBrowser = Environment.UserInteractive &&
     !WindowsServiceHelpers.IsWindowsService() &&
     !args.Contains("--no-browser") &&
@@ -171,7 +171,7 @@ builder.Services.AddAuthentication("Cookies").AddCookie(o =>
         var store = ctx.HttpContext.RequestServices.GetRequiredService<AuthStore>();
         var id = ctx.Principal?.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "";
         var user = store.FindById(id);
-        var stamp = ctx.Principal?.FindFirst("jd-stamp")?.Value;
+        var stamp = ctx.Principal?.FindFirst(JellyDock.Controllers.AuthController.StampClaim)?.Value;
         if (user is null || stamp != JellyDock.Controllers.AuthController.Stamp(user))
         {
             ctx.RejectPrincipal();

@@ -158,12 +158,12 @@ public class OverviewController : ControllerBase
                         }
                     }
 
-                    rows.Add(new OverviewPort(hostPort, (int)p.PrivatePort, proto, info.Name, info.IpAddress, name, c.ID, project, status, error));
+                    rows.Add(new OverviewPort(hostPort, p.PrivatePort, proto, info.Name, info.IpAddress, name, c.ID, project, status, error));
                 }
             }
         }
 
-        return Ok(new Overview(loads.Select(r => r.Item1).ToList(), [.. rows.OrderBy(r => r.HostPort).ThenBy(r => r.Protocol).ThenBy(r => r.Node, StringComparer.OrdinalIgnoreCase)]));
+        return Ok(new Overview(loads.Select(r => r.Node).ToList(), [.. rows.OrderBy(r => r.HostPort).ThenBy(r => r.Protocol).ThenBy(r => r.Node, StringComparer.OrdinalIgnoreCase)]));
     }
 
     private static bool Loopback(Port p) => p.IP == "127.0.0.1" || p.IP == "::1";

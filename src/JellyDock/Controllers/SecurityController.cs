@@ -36,7 +36,7 @@ public class SecurityController : ControllerBase
             return NotFound(new { error = $"Node '{name}' not found." });
 
         var serverNotAfter = node.Secured
-            ? await _tls.ReadServerExpiryAsync(node.Ip, 2376, ct)
+            ? await _tls.ReadServerExpiryAsync(node.Ip, DockerClientFactory.TlsPort, ct)
             : null;
 
         return Ok(new
@@ -47,7 +47,7 @@ public class SecurityController : ControllerBase
             plainClosed = node.PlainClosed,
             inProgress = _secure.IsBusy,
             tlsDir = _tls.Dir,
-            hint = $"docker --tlsverify --tlscacert \"{Path.Combine(_tls.Dir, "ca.pem")}\" --tlscert \"{Path.Combine(_tls.Dir, "client.pem")}\" --tlskey \"{Path.Combine(_tls.Dir, "client-key.pem")}\" -H tcp://{node.Ip}:{2376} ps"
+            hint = $"docker --tlsverify --tlscacert \"{Path.Combine(_tls.Dir, "ca.pem")}\" --tlscert \"{Path.Combine(_tls.Dir, "client.pem")}\" --tlskey \"{Path.Combine(_tls.Dir, "client-key.pem")}\" -H tcp://{node.Ip}:{DockerClientFactory.TlsPort} ps"
         });
     }
 

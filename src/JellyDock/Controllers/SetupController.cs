@@ -148,7 +148,7 @@ public partial class SnapshotsController : ControllerBase
             {
                 snapshots,
                 schedule = _snapshots.GetSchedule(node.Name),
-                keepMax = 30
+                keepMax = SnapshotService.KeepMax
             });
         }
         catch (Exception ex)

@@ -185,8 +185,7 @@ public partial class BindMountService(NodeStore nodes, GuestDiskService guest, D
     private string EnsurePassword()
     {
         var s = Load();
-        var stored = s.Password;
-        if (!string.IsNullOrEmpty(stored))
+        if (!string.IsNullOrEmpty(s.Password))
         {
             try
             {

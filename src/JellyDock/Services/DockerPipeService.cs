@@ -13,7 +13,6 @@ public class DockerPipeService(NodeStore nodes, TlsStore tls, IOptions<JellyDock
     ILogger<DockerPipeService> log) : BackgroundService
 {
     private const string PipeName = "docker_engine";
-    private const int TlsPort = 2376;
 
     protected override async Task ExecuteAsync(CancellationToken ct)
     {
@@ -62,7 +61,7 @@ public class DockerPipeService(NodeStore nodes, TlsStore tls, IOptions<JellyDock
             var opt = options.Value;
             var node = nodes.Find(opt.VmName) ?? throw new InvalidOperationException($"Node {opt.VmName} is not known.");
             using var tcp = new TcpClient();
-            await tcp.ConnectAsync(node.Ip, node.Secured ? TlsPort : opt.DockerPort, ct);
+            await tcp.ConnectAsync(node.Ip, node.Secured ? DockerClientFactory.TlsPort : opt.DockerPort, ct);
             Stream api = tcp.GetStream();
             if (node.Secured)
             {

@@ -431,7 +431,7 @@ public class PortForwardService : BackgroundService
             {
                 StaticMapping? existing = mappings.FirstOrDefault(m =>
                     string.Equals(m.Protocol, "TCP", StringComparison.OrdinalIgnoreCase)
-                    && m.External == "0.0.0.0"
+                    && m.External == NatMappings.AnyAddress
                     && m.ExternalPort == port);
 
                 if (existing != null)
@@ -544,7 +544,7 @@ public class PortForwardService : BackgroundService
             {
                 StaticMapping? existing = mappings.FirstOrDefault(m =>
                     string.Equals(m.Protocol, "UDP", StringComparison.OrdinalIgnoreCase)
-                    && m.External == "0.0.0.0"
+                    && m.External == NatMappings.AnyAddress
                     && m.ExternalPort == port);
 
                 if (existing != null)

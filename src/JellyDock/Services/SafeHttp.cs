@@ -12,7 +12,7 @@ public static class SafeHttp
     public static HttpClient Create(NodeStore nodes, TimeSpan timeout, int plainPort)
     {
         // Docker API ports on a node: plain (JellyDockOptions.DockerPort) and TLS.
-        int[] dockerPorts = [plainPort, 2376];
+        int[] dockerPorts = [plainPort, DockerClientFactory.TlsPort];
         var handler = new SocketsHttpHandler
         {
             // A redirect could point at a node's Docker port.

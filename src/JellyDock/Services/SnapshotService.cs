@@ -23,7 +23,7 @@ namespace JellyDock.Services
     /// </summary>
     public class SnapshotService : BackgroundService
     {
-        private const int KeepMax = 30;
+        public const int KeepMax = 30;
 
         private static readonly TimeSpan Interval = TimeSpan.FromSeconds(60);
         private static readonly TimeSpan RetryAfter = TimeSpan.FromMinutes(15);
